@@ -124,7 +124,7 @@ static long long now_ms(void)
 
 int ReadMessage(char *buffer, int *size)
 {
-    long long deadline = now_ms() + timeout_ms;
+    long long deadline;
 
     if (buffer)
     {
@@ -136,6 +136,7 @@ int ReadMessage(char *buffer, int *size)
         return SL_SUCCESS;
     }
 
+    deadline = now_ms() + timeout_ms;
     for (;;)
     {
         char *end = input_length ? memchr(input, '\n', input_length) : NULL;
@@ -209,9 +210,11 @@ int WriteMessage(const char *json)
     memcpy(line, json, length);
     line[length] = '\n';
     pthread_mutex_lock(&connection_lock);
+    if (connection < 0)
+        result = ERR_COMM_ERROR;
     while (result == SL_SUCCESS && sent < length + 1)
     {
-        ssize_t n = connection < 0 ? -1 : send(connection, line + sent, length + 1 - sent, MSG_NOSIGNAL);
+        ssize_t n = send(connection, line + sent, length + 1 - sent, MSG_NOSIGNAL);
         if (n > 0)
             sent += n;
         else if (n < 0 && errno != EINTR)
