@@ -9,7 +9,11 @@ namespace SLBroker.Tests
     {
         public static List<string> Start(BrokerHost host, int pid)
         {
-            return host.App(pid, message => BrokerHost.Id(message) < 0 ? "[" + BrokerHost.Id(message) + ", " + pid + "]" : "[" + BrokerHost.Id(message) + "]");
+            return host.App(pid, message =>
+            {
+                long id = BrokerHost.Id(message);
+                return id < 0 ? "[" + id + ", " + pid + "]" : "[" + id + "]";
+            });
         }
     }
 
